@@ -439,7 +439,7 @@ namespace WristUiF
             return true;
         }
 
-        internal void ShowRay(bool hit, Vector3 point)
+        internal void ShowRay(bool hit, Vector3 point = default)
         {
             HasHit = aimReady && hit;
             ray.enabled = aimReady;

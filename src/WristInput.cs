@@ -19,6 +19,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.InputSystem.XR;
+using InputManager = Il2CppRUMBLE.Input.InputManager;
 
 namespace WristUiF;
 

@@ -238,7 +238,7 @@ internal sealed class WristKeyboard : IDisposable
         return true;
     }
 
-    internal void Point(int key, bool press, bool release)
+    internal void Point(int key, bool press, bool release = false)
     {
         if (!Visible)
             return;

@@ -14,6 +14,8 @@ using UIFramework.UiExtensions;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(WristUiF.WristMod), "WristUiF", "1.0.0", "WristUiF")]
+
 namespace WristUiF;
 
 /// <summary>The visible frame can be pinched and resized by both hands.</summary>

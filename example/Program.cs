@@ -1,0 +1,24 @@
+/*
+ * The example's script: a short VR session with WristUiF on the stand-in host, printing
+ * WristMod.Status() after each step.
+ */
+using System;
+using WristUiF;
+using WristUiF.Example;
+
+var session = new Session();
+void Step(string what)
+{
+    Console.WriteLine($"{what}: {WristMod.Status()}");
+}
+
+session.Tick(2);
+Step("loaded");
+session.Open();
+Step("Y held, watch face up");
+session.AimAt(session.WristWindow.Find("Body/CatRegistry/Viewport/CatRegCont/WristUiF_Placement"));
+session.Click();
+Step("clicked the Placement category");
+session.Press(session.Scene.Left, "secondaryButton", false);
+session.Tick(2);
+Step("Y let go");
