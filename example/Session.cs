@@ -91,6 +91,23 @@ public sealed class Session
 
     public void AimAt(Transform control) => Aim(PanelPoint(control));
 
+    /// <summary>Where a key of the wrist keyboard is, in world space.</summary>
+    public static Vector3 KeyPoint(string label)
+    {
+        var key = KeyboardLayout.Keys.Single(k => k.Plain == label);
+        return Find("Wrist UiF keyboard").TransformPoint(new((key.Left + key.Right) / 2f, (key.Bottom + key.Top) / 2f));
+    }
+
+    /// <summary>Clicks the keys of the wrist keyboard one after another.</summary>
+    public void Type(params string[] labels)
+    {
+        foreach (var label in labels)
+        {
+            Aim(KeyPoint(label));
+            Click();
+        }
+    }
+
     /// <summary>A full trigger press and release, each held long enough to pass the one-frame delay.</summary>
     public void Click(XRController hand = null, string control = "triggerPressed")
     {
