@@ -17,13 +17,11 @@ namespace MelonLoader
     public sealed class MelonInfoAttribute : Attribute
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null) =>
-            (SystemType, Name, Version, Author, DownloadLink) = (type, name, version, author, downloadLink);
+            (SystemType, Name, Version) = (type, name, version);
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public abstract class MelonBase
@@ -90,7 +88,7 @@ namespace MelonLoader
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
             var category = Categories.FirstOrDefault(c => c.Identifier == identifier);
-            if (category == null) Categories.Add(category = new(identifier, display_name ?? identifier));
+            if (category == null) Categories.Add(category = new(identifier));
             return category;
         }
     }
@@ -98,16 +96,16 @@ namespace MelonLoader
     public sealed class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
-        internal MelonPreferences_Category(string identifier, string displayName) => (Identifier, DisplayName) = (identifier, displayName);
+        internal MelonPreferences_Category(string identifier) => Identifier = identifier;
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         /// <summary>An identifier already in use gives back its entry, value kept.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
             string description = null, ValueValidator validator = null)
         {
             if (Entries.OfType<MelonPreferences_Entry<T>>().FirstOrDefault(e => e.Identifier == identifier) is { } known) return known;
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name ?? identifier, Description = description, Validator = validator };
+            // Names and descriptions are only shown, and nothing is drawn here.
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Validator = validator };
             entry.Value = default_value;
             Entries.Add(entry);
             return entry;
@@ -125,8 +123,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
-        public string Description { get; internal set; }
         public ValueValidator Validator { get; internal set; }
         public abstract object BoxedValue { get; set; }
     }

@@ -22,6 +22,14 @@ public class FrameTests
         hand.Set("trigger", grab ? 1f : 0f);
     }
 
+    // Both hands level with the panel's centre, half apart either side of it.
+    private static void HoldBoth(Session session, float half, float up, bool grab)
+    {
+        Hold(session, session.Scene.Left, Panel + new Vector3(-half, up, -.02f), grab);
+        Hold(session, session.Scene.Right, Panel + new Vector3(half, up, -.02f), grab);
+        session.Tick(2);
+    }
+
     private static Vector3 PanelPosition => Host.Object("Wrist UiF stabilized panel").transform.position;
 
     [Fact]
@@ -62,17 +70,11 @@ public class FrameTests
     {
         var session = new Session();
         Assert.True(session.Open());
-        Hold(session, session.Scene.Left, Panel + new Vector3(-.15f, 0, -.02f), true);
-        Hold(session, session.Scene.Right, Panel + new Vector3(.15f, 0, -.02f), true);
-        session.Tick(2);
-        Hold(session, session.Scene.Left, Panel + new Vector3(-.225f, 0, -.02f), true);
-        Hold(session, session.Scene.Right, Panel + new Vector3(.225f, 0, -.02f), true);
-        session.Tick(2);
+        HoldBoth(session, .15f, 0, true);
+        HoldBoth(session, .225f, 0, true);
         Assert.True(session.Status.GetProperty("resizing").GetBoolean());
         Assert.Equal(.9f, session.Status.GetProperty("frameWidth").GetSingle(), 3);
-        Hold(session, session.Scene.Left, Panel, false);
-        Hold(session, session.Scene.Right, Panel, false);
-        session.Tick(2);
+        HoldBoth(session, .225f, 0, false);
         Assert.Equal(.9f, (float)Host.Preference("PinnedWidthMetres").BoxedValue, 3);
         Assert.Contains("PinnedWidthMetres = 0.9", File.ReadAllText(Path.Combine(MelonHost.UserDataDirectory, "WristUiF_Placement.cfg")));
     }
@@ -82,12 +84,8 @@ public class FrameTests
     {
         var session = new Session();
         Assert.True(session.Open());
-        Hold(session, session.Scene.Left, Panel + new Vector3(-.15f, 0, -.02f), true);
-        Hold(session, session.Scene.Right, Panel + new Vector3(.15f, 0, -.02f), true);
-        session.Tick(2);
-        Hold(session, session.Scene.Left, Panel + new Vector3(-.3f, .1f, -.02f), true);
-        Hold(session, session.Scene.Right, Panel + new Vector3(.3f, .1f, -.02f), true);
-        session.Tick(2);
+        HoldBoth(session, .15f, 0, true);
+        HoldBoth(session, .3f, .1f, true);
         session.Scene.Right.Set("isTracked", 0f);
         session.Tick(2);
         Assert.False(session.Status.GetProperty("frameGrabbed").GetBoolean());

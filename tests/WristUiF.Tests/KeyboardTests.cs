@@ -2,7 +2,6 @@
  * Job 6: typing into the wrist copy's text fields with the wrist keyboard.
  */
 using System.IO;
-using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
 using WristUiF.Example;
@@ -12,21 +11,11 @@ namespace WristUiF.Tests;
 
 public class KeyboardTests
 {
-    private static TMP_InputField Edit(Session session, string entry)
-    {
-        Assert.True(session.Open());
-        var field = session.WristWindow.Find("Body/PrefRegistry/Viewport/PrefRegCont/" + entry + "/InputField");
-        session.AimAt(field);
-        session.Click();
-        Assert.True(session.Status.GetProperty("keyboard").GetBoolean());
-        return field.GetComponent<TMP_InputField>();
-    }
-
     [Fact]
     public void TypedTextIsSubmittedByEnterAndSaved()
     {
         var session = new Session();
-        var field = Edit(session, "FaceUpDegrees");
+        var field = Host.Edit(session, "FaceUpDegrees");
         Assert.True(field.isFocused);
         session.Type("7", "0", "Enter");
         Assert.False(session.Status.GetProperty("keyboard").GetBoolean());
@@ -42,7 +31,7 @@ public class KeyboardTests
     public void ShiftArrowsDelAndBackEditAtTheCaret()
     {
         var session = new Session();
-        var field = Edit(session, "FaceUpDegrees");
+        var field = Host.Edit(session, "FaceUpDegrees");
         session.Type("1", "Shift", "2");
         Assert.Equal("1@", field.text);
         session.Type("◀", "Del", "Shift", "3", "▶", "4", "Back");
@@ -54,7 +43,7 @@ public class KeyboardTests
     public void CancelRestoresTheTextTheFieldHad()
     {
         var session = new Session();
-        var field = Edit(session, "RaySmoothingMs");
+        var field = Host.Edit(session, "RaySmoothingMs");
         session.Type("9", "Cancel");
         Assert.Equal("6", field.text);
         Assert.False(session.Status.GetProperty("keyboard").GetBoolean());
@@ -67,7 +56,7 @@ public class KeyboardTests
     public void APressOffAnyFieldEndsEditing()
     {
         var session = new Session();
-        var field = Edit(session, "FaceUpDegrees");
+        var field = Host.Edit(session, "FaceUpDegrees");
         session.Type("3");
         session.AimAt(session.WristWindow.Find("Body/CatRegistry/Viewport/CatRegCont/WristUiF_Projection"));
         session.Press(session.Scene.Right, "triggerPressed", true);

@@ -60,9 +60,7 @@ public class SyncTests
     public void TextTypedInOneWindowPreviewsInTheOther()
     {
         var session = new Session();
-        Assert.True(session.Open());
-        session.AimAt(Field(session.WristWindow, "FaceUpDegrees").transform);
-        session.Click();
+        Host.Edit(session, "FaceUpDegrees");
         session.Type("7");
         Assert.Equal("7", Field(session.DesktopWindow, "FaceUpDegrees").text);
         session.Type("Cancel");
@@ -80,9 +78,7 @@ public class SyncTests
     public void SaveInEitherWindowFirstEndsTheWristEdit()
     {
         var session = new Session();
-        Assert.True(session.Open());
-        session.AimAt(Field(session.WristWindow, "FaceUpDegrees").transform);
-        session.Click();
+        Host.Edit(session, "FaceUpDegrees");
         session.Type("7");
         DesktopClick(session.DesktopWindow.Find("Save"));
         Assert.False(session.Status.GetProperty("keyboard").GetBoolean());
@@ -93,9 +89,7 @@ public class SyncTests
     public void DiscardDropsAppliedEditsInBothWindows()
     {
         var session = new Session();
-        Assert.True(session.Open());
-        session.AimAt(Field(session.WristWindow, "FaceUpDegrees").transform);
-        session.Click();
+        Host.Edit(session, "FaceUpDegrees");
         session.Type("7", "Enter");
         session.AimAt(session.WristWindow.Find("Discard"));
         session.Click();
@@ -108,10 +102,8 @@ public class SyncTests
     public void AnEditAppliedInTheWristRefreshesTheDesktop()
     {
         var session = new Session();
-        Assert.True(session.Open());
+        Host.Edit(session, "FaceUpDegrees");
         var desktop = Field(session.DesktopWindow, "FaceUpDegrees");
-        session.AimAt(Field(session.WristWindow, "FaceUpDegrees").transform);
-        session.Click();
         session.Type("7", "Enter");
         Assert.False(desktop);
         Assert.Equal("7", Field(session.DesktopWindow, "FaceUpDegrees").text);
