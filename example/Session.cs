@@ -71,14 +71,11 @@ public sealed class Session
             return RectTransformUtility.WorldToScreenPoint(camera, rect.TransformPoint(new(r.xMin + r.width * at.x, r.yMin + r.height * at.y)));
         }
         var window = (RectTransform)Find("Wrist UiF MainWindow");
-        var plane = Find("Wrist UiF reading face");
-        float metresPerPixel = (plane.TransformPoint(Vector3.right) - plane.TransformPoint(Vector3.zero)).magnitude > 0
-            ? Json("frameWidth").GetSingle() / 830 : 0;
+        // The panel shows the window's 830 pixels across the frame's width.
+        float metresPerPixel = JsonDocument.Parse(WristMod.Status()).RootElement.GetProperty("frameWidth").GetSingle() / 830;
         var local = (Pixel((RectTransform)control, new(.5f, .5f)) - Pixel(window, new(.5f, .5f))) * metresPerPixel;
-        return plane.TransformPoint(local);
+        return Find("Wrist UiF reading face").TransformPoint(local);
     }
-
-    private static JsonElement Json(string field) => JsonDocument.Parse(WristMod.Status()).RootElement.GetProperty(field);
 
     /// <summary>Points the right hand's aim from its rest at a world point and lets the smoothed ray settle.</summary>
     public void Aim(Vector3 target, Vector3? from = null)
