@@ -133,11 +133,7 @@ namespace UnityEngine
         internal void Propagate(bool active)
         {
             foreach (var c in Components.ToList())
-                if (c is Behaviour b)
-                {
-                    if (active && !b.Awoken) { b.Awoken = true; b.Awake(); }
-                    if (b.enabled) { if (active) b.OnEnable(); else b.OnDisable(); }
-                }
+                if (c is Behaviour b) b.Activate(active);
             foreach (var child in transform.Children.ToList())
                 if (child.gameObject.activeSelf) child.gameObject.Propagate(active);
         }
@@ -148,7 +144,7 @@ namespace UnityEngine
         {
             c.gameObject = this;
             Components.Add(c);
-            if (c is Behaviour b && activeInHierarchy) { b.Awoken = true; b.Awake(); b.OnEnable(); }
+            if (c is Behaviour b && activeInHierarchy) b.Activate(true);
             return c;
         }
 
@@ -207,6 +203,14 @@ namespace UnityEngine
         }
 
         public bool isActiveAndEnabled => this && isEnabled && gameObject.activeInHierarchy;
+
+        /// <summary>Its object became active or inactive: Awake on the first activation, then OnEnable or OnDisable.</summary>
+        internal void Activate(bool active)
+        {
+            if (active && !Awoken) { Awoken = true; Awake(); }
+            if (isEnabled) { if (active) OnEnable(); else OnDisable(); }
+        }
+
         internal virtual void Awake() { }
         internal virtual void OnEnable() { }
         internal virtual void OnDisable() { }
