@@ -486,8 +486,8 @@ internal sealed class LiveWindow : IDisposable
 
     public void Dispose()
     {
-        Sync = null;
         Close();
+        Sync = null;
         if (rig) Object.Destroy(rig);
         TitleHandle = null;
         rig = template = null;

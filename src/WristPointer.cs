@@ -110,7 +110,7 @@ internal sealed class WristPointer
 
         // A grip beginning while the button is held cancels the press.
         if (grip && !GripHeld && wasDown)
-            Cancel();
+            Cancel(down);
 
         // Clears the used flag, so handlers in this tick receive an unused event.
         data.Reset();
