@@ -32,7 +32,7 @@ namespace Il2CppInterop.Runtime
     }
 }
 
-// WristMod.cs imports this namespace; nothing in it is called.
+// LiveWindow.cs imports this namespace; nothing in it is called.
 namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector { }
