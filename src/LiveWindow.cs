@@ -151,7 +151,7 @@ internal sealed class LiveWindow : IDisposable
     internal WindowCoordinator Coordinator { get; private set; }
 
     internal WindowSync Sync { get; private set; }
-    internal UnityEngine.EventSystems.EventSystem InputSystem { get; private set; }
+    internal EventSystem EventSystem { get; private set; }
     internal GameObject TitleHandle { get; private set; }
 
     /// <summary>
@@ -224,9 +224,9 @@ internal sealed class LiveWindow : IDisposable
 
         // Stays disabled except inside an InputScope, so it never competes with the game's own
         // EventSystem the rest of the time.
-        InputSystem = rig.AddComponent<EventSystem>();
-        InputSystem.sendNavigationEvents = false;
-        InputSystem.enabled = false;
+        EventSystem = rig.AddComponent<EventSystem>();
+        EventSystem.sendNavigationEvents = false;
+        EventSystem.enabled = false;
 
         var canvasObject = new GameObject("Wrist UiF canvas",
             Il2CppType.Of<RectTransform>()) { layer = template.layer };
@@ -291,7 +291,7 @@ internal sealed class LiveWindow : IDisposable
     /// <summary>
     /// Meant for a using block around work that should see the wrist as EventSystem.current.
     /// </summary>
-    internal InputScope UseInput() => new InputScope(InputSystem);
+    internal InputScope UseInput() => new InputScope(EventSystem);
 
     private WindowCoordinator desktop;
     private GameObject template;
@@ -380,7 +380,7 @@ internal sealed class LiveWindow : IDisposable
     internal static void Select(GameObject target, BaseEventData data = null)
     {
         var mod = WristMod.Instance;
-        var wrist = mod?.Window?.InputSystem;
+        var wrist = mod?.Window?.EventSystem;
         var current = EventSystem.current;
         if (!wrist || current != wrist || wrist.alreadySelecting ||
             (target && !mod.Window.Owns(target.transform)) ||
@@ -495,7 +495,7 @@ internal sealed class LiveWindow : IDisposable
         camera = null;
         canvas = null;
         window = null;
-        InputSystem = null;
+        EventSystem = null;
         // Resetting the throttle lets the next FindDesktop scan immediately.
         nextFind = 0f;
     }

@@ -85,8 +85,8 @@ internal sealed class WindowSync
             EndPreviews();
             return;
         }
-        GameObject sel = EventSystem.current?.currentSelectedGameObject;
-        TMP_InputField desktopField = sel ? sel.GetComponent<TMP_InputField>() : null;
+        GameObject selected = EventSystem.current?.currentSelectedGameObject;
+        TMP_InputField desktopField = selected ? selected.GetComponent<TMP_InputField>() : null;
         fromWrist.Update(wristField, desktop);
         // A desktop field counts only when it is the focused selection of the current EventSystem
         // and lies under the desktop window; otherwise null ends that direction's preview.
@@ -166,10 +166,10 @@ internal sealed class WindowSync
             Il2CppArrayBase<TMP_InputField> sourceFields = owner.GetComponentsInChildren<TMP_InputField>(true);
             int index = 0;
             while (index < sourceFields.Length && sourceFields[index] != field) index++;
-            foreach (SubModelAdapter model in peer.Preferences.GetComponentsInChildren<SubModelAdapter>(false))
+            foreach (SubModelAdapter adapter in peer.Preferences.GetComponentsInChildren<SubModelAdapter>(false))
             {
-                if (owner.Model != model.Model) continue;
-                Il2CppArrayBase<TMP_InputField> peerFields = model.GetComponentsInChildren<TMP_InputField>(true);
+                if (owner.Model != adapter.Model) continue;
+                Il2CppArrayBase<TMP_InputField> peerFields = adapter.GetComponentsInChildren<TMP_InputField>(true);
                 if (index < sourceFields.Length && index < peerFields.Length && peerFields[index].name == field.name) return peerFields[index];
             }
             return null;
@@ -197,11 +197,11 @@ internal sealed class WindowSync
 
         private static void Prefix(WindowCoordinator __instance)
         {
-            WristMod wrist = WristMod.Instance;
-            WindowSync sync = wrist?.Window.Sync;
+            WristMod mod = WristMod.Instance;
+            WindowSync sync = mod?.Window.Sync;
             // Acts only while the wrist window is active and the clicked window is one of the
             // synced pair.
-            if (sync == null || !wrist.Window.Active || (__instance != sync.wrist.Window && __instance != sync.desktop.Window)) return;
+            if (sync == null || !mod.Window.Active || (__instance != sync.wrist.Window && __instance != sync.desktop.Window)) return;
             Il2CppSystem.Collections.Generic.List<EventSystem>.Enumerator systems = EventSystem.m_EventSystems.GetEnumerator();
             while (systems.MoveNext())
             {
@@ -209,13 +209,13 @@ internal sealed class WindowSync
                 // Skips the wrist's own EventSystem and clears the selection in the others
                 // wherever a desktop input field is selected, so no desktop field stays selected
                 // when the click handler runs.
-                if (!system || system == wrist.Window.InputSystem) continue;
+                if (!system || system == mod.Window.EventSystem) continue;
                 GameObject selected = system.currentSelectedGameObject;
                 if (selected && selected.transform.IsChildOf(sync.desktop.Window.transform) && selected.GetComponent<TMP_InputField>()) system.SetSelectedGameObject(null);
             }
             // The wrist keyboard's edit is ended inside UseInput's scope, and previews end last,
             // once both sides have left editing.
-            if (wrist.Keyboard.Visible) using (wrist.Window.UseInput()) wrist.Keyboard.EndEditing();
+            if (mod.Keyboard.Visible) using (mod.Window.UseInput()) mod.Keyboard.EndEditing();
             sync.EndPreviews();
         }
     }
@@ -233,8 +233,8 @@ internal sealed class WindowSync
             // An edit made through the wrist's input system makes the desktop the window to mark,
             // and the reverse. It is flagged only if it currently shows the entry's parent
             // category.
-            Page root = EventSystem.current == window.InputSystem ? sync.desktop : sync.wrist;
-            if (root.Preferences.Model == __instance.ParentCategory) refreshPending.SetValue(root.Window, true);
+            Page target = EventSystem.current == window.EventSystem ? sync.desktop : sync.wrist;
+            if (target.Preferences.Model == __instance.ParentCategory) refreshPending.SetValue(target.Window, true);
         }
     }
 

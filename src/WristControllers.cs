@@ -104,13 +104,13 @@ internal sealed class WristControllers
 
             if (HasUsage(c, CommonUsages.RightHand))
             {
-                ButtonControl? a = c.TryGetChildControl("triggerPressed")?.TryCast<ButtonControl>();
+                ButtonControl? trigger = c.TryGetChildControl("triggerPressed")?.TryCast<ButtonControl>();
                 AxisControl? analog = c.TryGetChildControl("trigger")?.TryCast<AxisControl>();
                 // This block ends the loop body, so continue only skips this device.
-                if (a == null && analog == null) continue;
+                if (trigger == null && analog == null) continue;
                 rightHands.Add(new RightHand(c,
                     c.TryGetChildControl("primaryButton")?.TryCast<ButtonControl>(),
-                    a,
+                    trigger,
                     analog,
                     GripButton(c),
                     c.TryGetChildControl("grip")?.TryCast<AxisControl>(),
@@ -202,7 +202,7 @@ internal sealed class WristControllers
     {
         // A lone right controller is returned without checking its layout or tracking.
         if (rightHands.Count == 1) return rightHands[0];
-        RightHand? kin = null, held = null;
+        RightHand? kin = null, firstTracked = null;
         foreach (RightHand hand in rightHands)
         {
             bool tracked = hand.Device.isTracked?.isPressed == true;
@@ -214,12 +214,12 @@ internal sealed class WristControllers
                 kin ??= hand;
             }
 
-            held ??= tracked ? hand : null;
+            firstTracked ??= tracked ? hand : null;
         }
 
         // For [R1 with another layout and tracked, R2 with the same layout and untracked], R2 is
         // returned because a layout match outranks tracking.
-        return kin ?? held ?? (rightHands.Count > 0 ? rightHands[0] : null);
+        return kin ?? firstTracked ?? (rightHands.Count > 0 ? rightHands[0] : null);
     }
 
     // Keeps wrist controllers running while the game is in the background.

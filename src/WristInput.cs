@@ -38,7 +38,7 @@ internal sealed class WristInput
     private WristControllers.RightHand right;
     private QuaternionControl resolvedAim;
     /// <summary>
-    /// Previous-frame squeeze results, fed back into Squeezed and PhotoGrab so that releasing needs
+    /// Previous-frame squeeze results, fed back into Squeezed and Grabbed so that releasing needs
     /// a lower value than pressing.
     /// </summary>
     private bool triggerDown;
@@ -47,8 +47,7 @@ internal sealed class WristInput
     private bool leftGrab;
     private bool rightGrab;
     /// <summary>
-    /// Tracked flag from the previous Read, so calibration can still run on the first frame the
-    /// left hand reports tracked.
+    /// Y flag from the previous Read, so calibration can still run on the first frame Y is held.
     /// </summary>
     private bool wasHeld;
     private bool calibrated;
@@ -95,7 +94,7 @@ internal sealed class WristInput
             this.offsetDevice = -1;
         }
         this.controllers.Refresh();
-        this.left = this.controllers.ReadLeft(out bool leftTracked);
+        this.left = this.controllers.ReadLeft(out bool yHeld);
         WristControllers.RightHand currentRight = this.controllers.ReadRight(this.left);
         // A change between null and a device also counts, because the ids then differ.
         bool rightChanged = this.right?.Device.deviceId != currentRight?.Device.deviceId;
@@ -122,7 +121,7 @@ internal sealed class WristInput
         {
             TrackingSpace = origin,
             Head = vr.headset?.Transform,
-            Y = leftTracked,
+            Y = yHeld,
             LeftPlayerHand = vr.leftController?.Transform,
             RightPlayerHand = vr.rightController?.Transform,
             WatchDeviceId = wristDevice,
@@ -130,10 +129,10 @@ internal sealed class WristInput
         };
         if (origin && TryReadPose(this.left?.Device, this.left?.Device.devicePosition, this.left?.Device.deviceRotation, out Pose leftPose))
         {
-            // Calibration runs only until it succeeds, only while the left hand reports untracked
-            // or on its first tracked frame, and only once a socket is found; the socket is cached
-            // after the first successful lookup.
-            if (!this.calibrated && (!leftTracked || !this.wasHeld) &&
+            // Calibration runs only until it succeeds, only while Y is up or on its first held
+            // frame, and only once a socket is found; the socket is cached after the first
+            // successful lookup.
+            if (!this.calibrated && (!yHeld || !this.wasHeld) &&
                 (this.socket || (this.socket = FindWatch(player))))
             {
                 // Takes the socket position in tracking space, subtracts the controller position
@@ -151,12 +150,12 @@ internal sealed class WristInput
             frame.LeftHand = new Pose(origin.TransformPoint(leftPose.position), origin.rotation * leftPose.rotation);
             // The watch point applies the offset in controller space and is then carried into
             // world space by the tracking origin.
-            Vector3 rear = leftPose.position + leftPose.rotation * this.watchOffset;
-            frame.Watch = new Pose(origin.TransformPoint(rear), origin.rotation * leftPose.rotation * WatchRoll);
+            Vector3 watchPoint = leftPose.position + leftPose.rotation * this.watchOffset;
+            frame.Watch = new Pose(origin.TransformPoint(watchPoint), origin.rotation * leftPose.rotation * WatchRoll);
             frame.WatchTracked = true;
         }
         // Updated after the calibration check so that the check sees the previous frame's value.
-        this.wasHeld = leftTracked;
+        this.wasHeld = yHeld;
         this.resolvedAim = this.right?.AimRotation;
         // Rotation alone could be attached to another controller while its position
         // is absent, producing a believable-looking tail from the wrong coordinate frame.
@@ -167,7 +166,7 @@ internal sealed class WristInput
             out Pose aimPose))
         {
             // Defaults to the right controller's parent, or the rig origin.
-            Transform active = rightOrigin;
+            Transform aimOrigin = rightOrigin;
             EventSystem current = EventSystem.current;
             // The UI module's tracking origin is used when it reads the same aim controls,
             // so rays and hover tests share one coordinate frame.
@@ -179,13 +178,13 @@ internal sealed class WristInput
                 if (module && module.xrTrackingOrigin &&
                     module.trackedDevicePosition?.action?.activeControl?.Pointer == this.right.AimPosition.Pointer &&
                     module.trackedDeviceOrientation?.action?.activeControl?.Pointer == this.resolvedAim.Pointer)
-                    active = module.xrTrackingOrigin;
+                    aimOrigin = module.xrTrackingOrigin;
             }
             // With no usable origin, AimTracked stays false even though the pose was read.
-            if (active)
+            if (aimOrigin)
             {
-                frame.Aim = new Pose(active.TransformPoint(aimPose.position),
-                    active.rotation * aimPose.rotation);
+                frame.Aim = new Pose(aimOrigin.TransformPoint(aimPose.position),
+                    aimOrigin.rotation * aimPose.rotation);
                 frame.AimTracked = true;
             }
         }
@@ -206,8 +205,8 @@ internal sealed class WristInput
         frame.LeftGrip = this.leftGripDown;
         this.triggerDown = Squeezed(this.right?.Trigger, this.right?.AnalogTrigger, this.triggerDown);
         this.gripDown = Squeezed(this.right?.Grip, this.right?.AnalogGrip, this.gripDown);
-        this.leftGrab = PhotoGrab(this.left?.AnalogTrigger, this.left?.Trigger, this.left?.AnalogGrip, this.left?.Grip, this.leftGrab);
-        this.rightGrab = PhotoGrab(this.right?.AnalogTrigger, this.right?.Trigger, this.right?.AnalogGrip, this.right?.Grip, this.rightGrab);
+        this.leftGrab = Grabbed(this.left?.AnalogTrigger, this.left?.Trigger, this.left?.AnalogGrip, this.left?.Grip, this.leftGrab);
+        this.rightGrab = Grabbed(this.right?.AnalogTrigger, this.right?.Trigger, this.right?.AnalogGrip, this.right?.Grip, this.rightGrab);
         frame.LeftGrab = this.leftGrab;
         frame.RightGrab = this.rightGrab;
         frame.A = this.right?.A?.isPressed == true;
@@ -262,7 +261,7 @@ internal sealed class WristInput
     /// 1 from its button. It starts above 0.6 and ends at 0.4 or below; for example, trigger 0.5
     /// with grip 0.3 keeps an existing grab but doesn't start one.
     /// </summary>
-    private static bool PhotoGrab(AxisControl trigger, ButtonControl triggerButton,
+    private static bool Grabbed(AxisControl trigger, ButtonControl triggerButton,
         AxisControl grip, ButtonControl gripButton, bool held)
     {
         float Pressure(AxisControl axis, ButtonControl button)

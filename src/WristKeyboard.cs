@@ -275,7 +275,7 @@ internal sealed class WristKeyboard : IDisposable
 
     private void Type(KeyboardLayout.Key key)
     {
-        Event character = new()
+        Event keyEvent = new()
         {
             type = EventType.KeyDown,
         };
@@ -283,16 +283,16 @@ internal sealed class WristKeyboard : IDisposable
         {
         // Shift only toggles the key faces and sends nothing to the field.
         case "Shift": shift = !shift; UpdateKeyUvs(); return;
-        case "◀": character.keyCode = KeyCode.LeftArrow; break;
-        case "▶": character.keyCode = KeyCode.RightArrow; break;
-        case "Back": character.keyCode = KeyCode.Backspace; break;
-        case "Del": character.keyCode = KeyCode.Delete; break;
-        case "Cancel": character.keyCode = KeyCode.Escape; break;
-        case "Enter": character.keyCode = KeyCode.Return; character.character = '\n'; break;
-        case "Space": character.character = ' '; break;
+        case "◀": keyEvent.keyCode = KeyCode.LeftArrow; break;
+        case "▶": keyEvent.keyCode = KeyCode.RightArrow; break;
+        case "Back": keyEvent.keyCode = KeyCode.Backspace; break;
+        case "Del": keyEvent.keyCode = KeyCode.Delete; break;
+        case "Cancel": keyEvent.keyCode = KeyCode.Escape; break;
+        case "Enter": keyEvent.keyCode = KeyCode.Return; keyEvent.character = '\n'; break;
+        case "Space": keyEvent.character = ' '; break;
         // Other keys type the first character of their label, or of the shifted label while shift
         // is on; shift stays on after typing.
-        default: character.character = (shift ? key.Shifted : key.Plain)[0]; break;
+        default: keyEvent.character = (shift ? key.Shifted : key.Plain)[0]; break;
         }
         InputField input = field;
         // Focus is restored only when nothing else holds the selection; otherwise the edit is
@@ -319,7 +319,7 @@ internal sealed class WristKeyboard : IDisposable
         input.selectionStringFocusPosition = selectionEnd;
         // Finish comes from Enter or Cancel: submit runs unless the edit was cancelled, and the
         // field is then deactivated and the board hidden.
-        if (input.KeyPressed(character) == InputField.EditState.Finish)
+        if (input.KeyPressed(keyEvent) == InputField.EditState.Finish)
         {
             if (!input.wasCanceled)
                 input.SendOnSubmit();

@@ -146,7 +146,7 @@ public sealed class WristMod : MelonMod
     {
         // Captured before this frame's opening and recovery handling, so a frame grab can only
         // start once the panel was already open and tracked on an earlier frame.
-        bool fingerTracked = Window.Active && !recovering;
+        bool wasOpenAndTracked = Window.Active && !recovering;
         WristFrame previous = lastFrame;
         bool clickPress = Window.Active && inputFrame.A && !lastFrame.A && lastFrame.AimTracked && !recovering
             && !inputFrame.RightChanged;
@@ -227,20 +227,20 @@ public sealed class WristMod : MelonMod
         {
             // True on an input reset or when a holding hand loses tracking; the grab is then
             // cancelled and the width is not saved.
-            bool soleLeftRimGrip = inputReset ||
-                                   (frame.Hands & FrameHands.Left) != 0 && !inputFrame.WatchTracked ||
-                                   (frame.Hands & FrameHands.Right) != 0 && !inputFrame.RightHandTracked;
+            bool cancelGrab = inputReset ||
+                              (frame.Hands & FrameHands.Left) != 0 && !inputFrame.WatchTracked ||
+                              (frame.Hands & FrameHands.Right) != 0 && !inputFrame.RightHandTracked;
             // Each hand keeps holding with the control it grabbed with: the grip button for a rim
             // grip, the grab for a hand grab.
-            bool rimLeft = (frame.RimGrips & FrameHands.Left) != 0 ? inputFrame.LeftGrip : inputFrame.LeftGrab;
-            bool rimRight =
+            bool leftHolds = (frame.RimGrips & FrameHands.Left) != 0 ? inputFrame.LeftGrip : inputFrame.LeftGrab;
+            bool rightHolds =
                 (frame.RimGrips & FrameHands.Right) != 0 ? inputFrame.Grip : inputFrame.RightGrab;
-            FrameHands rimHeld = (rimLeft ? FrameHands.Left : 0) | (rimRight ? FrameHands.Right : 0);
-            FrameHands stillHeld = frame.Hands & rimHeld;
+            FrameHands holding = (leftHolds ? FrameHands.Left : 0) | (rightHolds ? FrameHands.Right : 0);
+            FrameHands stillHeld = frame.Hands & holding;
             // If two hands hold and the right lets go, stillHeld is Left and the grab continues
             // one-handed. If no hand still holds, the grab ends and the width may be saved.
-            bool releaseAll = soleLeftRimGrip || stillHeld == 0;
-            if (releaseAll) EndFrameGrab(soleLeftRimGrip);
+            bool releaseAll = cancelGrab || stillHeld == 0;
+            if (releaseAll) EndFrameGrab(cancelGrab);
             else frame.SetHands(stillHeld, inputFrame, 0, 0);
         }
         Projection.SetRecordingVisibility(showInRecordings.Value);
@@ -258,7 +258,7 @@ public sealed class WristMod : MelonMod
         if (!inputFrame.Grip) ignoreGrip = false;
         bool gripReady = inputFrame.Grip && !ignoreGrip;
         // A new grab takes the ray away from the pointer and the keyboard.
-        if (fingerTracked && !inputReset && TryGrabFrame(inputFrame, previous, gripReady && rayOnRim &&
+        if (wasOpenAndTracked && !inputReset && TryGrabFrame(inputFrame, previous, gripReady && rayOnRim &&
                 !Pointer.GripHeld))
         {
             Pointer.Cancel();
@@ -350,31 +350,31 @@ public sealed class WristMod : MelonMod
         // hand joins, and otherwise passes the combined hands to SetHands.
         PanelFrame frame = Projection.Frame;
         FrameHands eligible = FrameHands.None;
-        FrameHands reach = FrameHands.None;
+        FrameHands playerHands = FrameHands.None;
         FrameHands rimGrips = FrameHands.None;
         if ((frame.Hands & FrameHands.Right) == 0 && current.RightHandTracked)
         {
-            if (current.RightGrab && !previous.RightGrab && Projection.HandInReach(current, FrameHands.Right, out bool softback))
+            if (current.RightGrab && !previous.RightGrab && Projection.HandInReach(current, FrameHands.Right, out bool usePlayerHand))
             {
                 eligible |= FrameHands.Right;
-                if (softback) reach |= FrameHands.Right;
+                if (usePlayerHand) playerHands |= FrameHands.Right;
             }
             else if (rayOnRimWithGrip && !previous.Grip) rimGrips |= FrameHands.Right;
         }
         if ((frame.Hands & FrameHands.Left) == 0 && current.WatchTracked)
         {
             if (current.LeftGrab && !previous.LeftGrab &&
-                Projection.HandInReach(current, FrameHands.Left, out bool softback))
+                Projection.HandInReach(current, FrameHands.Left, out bool usePlayerHand))
             {
                 eligible |= FrameHands.Left;
-                if (softback) reach |= FrameHands.Left;
+                if (usePlayerHand) playerHands |= FrameHands.Left;
             }
             else if (((frame.RimGrips | rimGrips) & FrameHands.Right) != 0 && current.LeftGrip && !previous.LeftGrip)
                 rimGrips |= FrameHands.Left;
         }
         eligible |= rimGrips;
         if (eligible == FrameHands.None) return false;
-        frame.SetHands(frame.Hands | eligible, current, reach, rimGrips);
+        frame.SetHands(frame.Hands | eligible, current, playerHands, rimGrips);
         return true;
     }
 
