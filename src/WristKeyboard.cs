@@ -17,7 +17,6 @@ using UIFramework.Adapters;
 using UIFramework.Models;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using InputField = Il2CppTMPro.TMP_InputField;
 
 namespace WristUiF;
 
@@ -32,7 +31,7 @@ internal sealed class WristKeyboard : IDisposable
     private Mesh mesh;
     private Texture2D atlas;
     private RectTransform board;
-    private InputField field;
+    private TMP_InputField field;
     private IModelable entry;
     /// <summary>
     /// -1 means no key pressed or hovered, and for fieldIndex that the field wasn't found under its
@@ -51,10 +50,10 @@ internal sealed class WristKeyboard : IDisposable
     private bool shift, hasTyped;
 
     internal bool Visible => board && board.gameObject.activeSelf;
-    internal InputField EditingField => Visible ? field : null;
+    internal TMP_InputField EditingField => Visible ? field : null;
     internal RectTransform Board => board;
 
-    internal void Open(InputField input, Projector projector)
+    internal void Open(TMP_InputField input, Projector projector)
     {
         if (!board)
             Build(projector);
@@ -68,7 +67,7 @@ internal sealed class WristKeyboard : IDisposable
         fieldIndex = -1;
         if (adapter)
         {
-            Il2CppArrayBase<InputField> fields = adapter.GetComponentsInChildren<InputField>(true);
+            Il2CppArrayBase<TMP_InputField> fields = adapter.GetComponentsInChildren<TMP_InputField>(true);
             for (int i = 0; i < fields.Length; i++)
                 if (fields[i] == input)
                 {
@@ -172,7 +171,7 @@ internal sealed class WristKeyboard : IDisposable
             {
                 if (adapter.Model != entry)
                     continue;
-                Il2CppArrayBase<InputField> fields = adapter.GetComponentsInChildren<InputField>(true);
+                Il2CppArrayBase<TMP_InputField> fields = adapter.GetComponentsInChildren<TMP_InputField>(true);
                 // The name check keeps a stale index from picking a different field.
                 if (fieldIndex < fields.Length && fields[fieldIndex].name == fieldName)
                     field = fields[fieldIndex];
@@ -294,7 +293,7 @@ internal sealed class WristKeyboard : IDisposable
         // is on; shift stays on after typing.
         default: keyEvent.character = (shift ? key.Shifted : key.Plain)[0]; break;
         }
-        InputField input = field;
+        TMP_InputField input = field;
         // Focus is restored only when nothing else holds the selection; otherwise the edit is
         // abandoned.
         if (!input.isFocused)
@@ -319,7 +318,7 @@ internal sealed class WristKeyboard : IDisposable
         input.selectionStringFocusPosition = selectionEnd;
         // Finish comes from Enter or Cancel: submit runs unless the edit was cancelled, and the
         // field is then deactivated and the board hidden.
-        if (input.KeyPressed(keyEvent) == InputField.EditState.Finish)
+        if (input.KeyPressed(keyEvent) == TMP_InputField.EditState.Finish)
         {
             if (!input.wasCanceled)
                 input.SendOnSubmit();
@@ -359,7 +358,7 @@ internal sealed class WristKeyboard : IDisposable
     internal void EndEditing()
     {
         // Captured first because Hide clears field.
-        InputField input = field;
+        TMP_InputField input = field;
         Hide();
         if (!input)
             return;

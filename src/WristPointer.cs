@@ -11,7 +11,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using TMP = Il2CppTMPro.TMP_InputField;
+using Il2CppTMPro;
 
 namespace WristUiF;
 
@@ -72,7 +72,7 @@ internal sealed class WristPointer
     }
 
     // The editable input field a click in this tick landed in, or null.
-    internal TMP OpenField { get; private set; }
+    internal TMP_InputField OpenField { get; private set; }
 
     // One tick of input: route the pointer into the live EventSystem, where pixel is the position
     // on the view's texture. A held grip drags the scroll list under it instead of pressing.
@@ -343,7 +343,7 @@ internal sealed class WristPointer
     {
         // The field is looked up from the clicked object upward, and only an interactable field
         // that is not read-only is reported.
-        var field = target.GetComponentInParent<TMP>();
+        var field = target.GetComponentInParent<TMP_InputField>();
         ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
         Clicks++;
         if (field && field.IsInteractable() && !field.readOnly)
