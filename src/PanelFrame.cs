@@ -76,7 +76,7 @@ internal sealed class PanelFrame
             var forward = Vector3.ProjectOnPlane(f.Head.forward, Vector3.up);
             if (forward.sqrMagnitude < 1e-4f) forward = Vector3.Cross(f.Head.right, Vector3.up);
             anchor.rotation = Quaternion.LookRotation(forward, Vector3.up);
-            anchor.position = f.Head.position + anchor.rotation * Vector3.forward * 0.7f;
+            anchor.position = f.Head.position + anchor.rotation * Vector3.forward * Projector.PinnedDistance;
         }
         // Otherwise the pose is left alone, so a panel moved by hand stays where it was dropped
         // until the offset or yaw setting changes.

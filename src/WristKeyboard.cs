@@ -119,7 +119,7 @@ internal sealed class WristKeyboard : IDisposable
         // A bottom-left pivot lets key coordinates from 0 to 540 and 0 to 182 map directly into
         // local space.
         board.pivot = Vector2.zero;
-        board.sizeDelta = new Vector2(540f, 182f);
+        board.sizeDelta = new Vector2(KeyboardLayout.Width, KeyboardLayout.Height);
         this.mesh = new Mesh { name = "Wrist UiF keyboard surface" };
         // Marked dynamic because UVs are rewritten on every hover or shift change.
         mesh.MarkDynamic();
@@ -218,7 +218,7 @@ internal sealed class WristKeyboard : IDisposable
         // The board's left edge sits 0.027 right of the window's right bound; subtracting half the
         // scaled 182-pixel height centres it vertically on the window.
         board.localPosition = projector.Local(new(view.Bounds.xMax, view.WindowRect.center.y), view) +
-            Vector3.right * 0.027f - Vector3.up * (182f * board.localScale.y * 0.5f);
+            Vector3.right * 0.027f - Vector3.up * (KeyboardLayout.Height * board.localScale.y * 0.5f);
     }
 
     internal bool Hit(Vector3 point, out int key)
@@ -266,8 +266,8 @@ internal sealed class WristKeyboard : IDisposable
             // 0.5 = 1.
             int state = i / 4 == hovered ? 1 : 0;
             int row = shift ? 0 : 1;
-            uvs[i] = new((vertex.x / 540f + state) * 0.5f,
-                (vertex.y / 182f + row) * 0.5f);
+            uvs[i] = new((vertex.x / KeyboardLayout.Width + state) * 0.5f,
+                (vertex.y / KeyboardLayout.Height + row) * 0.5f);
         }
         mesh.uv = uvs;
     }

@@ -85,7 +85,7 @@ public sealed class WristMod : MelonMod
         placement = MelonPreferences.CreateCategory("WristUiF_Placement", "Placement");
         width = placement.CreateEntry("PinnedWidthMetres", .6f, "Frame width (metres)",
             "Width at the original UiF window size. Hold the panel with both hands and spread or bring them together to resize.",
-            validator: new SliderDescriptor { Min = .22f, Max = 1.2f, DecimalPlaces = 2 });
+            validator: new SliderDescriptor { Min = PanelFrame.MinWidth, Max = PanelFrame.MaxWidth, DecimalPlaces = 2 });
         horizontal = placement.CreateEntry("PinnedHorizontalOffsetCm", 0f, "Horizontal offset (cm)",
             "Positive moves right as you face the frame at opening.",
             validator: new SliderDescriptor { Min = -50, Max = 50, DecimalPlaces = 0 });
@@ -104,7 +104,7 @@ public sealed class WristMod : MelonMod
     /// Clamps again to the slider ranges, so a stored width of 2 becomes 1.2. Offsets convert from
     /// centimetres to metres: a horizontal value of 30 becomes 0.3.
     /// </summary>
-    private PanelPlacement ReadPlacement() => new(Mathf.Clamp(width.Value, .22f, 1.2f),
+    private PanelPlacement ReadPlacement() => new(Mathf.Clamp(width.Value, PanelFrame.MinWidth, PanelFrame.MaxWidth),
         new Vector2(Mathf.Clamp(horizontal.Value, -50, 50), Mathf.Clamp(vertical.Value, -50, 50)) * .01f,
         Mathf.Clamp(yaw.Value, -180, 180));
 

@@ -22,7 +22,7 @@ namespace WristUiF;
 internal sealed class WristPointer
 {
     // A pointer id of its own, far from any hardware mouse or touch id.
-    internal const int Id = -9371;
+    internal const int Id = LiveWindow.PointerId;
 
     // Reused every tick; miss is the empty result the pointer falls back to when nothing is hit.
     private readonly Il2CppSystem.Collections.Generic.List<RaycastResult> hits = new Il2CppSystem.Collections.Generic.List<RaycastResult>();
