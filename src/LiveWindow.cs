@@ -259,7 +259,7 @@ internal sealed class LiveWindow : IDisposable
         Coordinator = instance.GetComponent<WindowCoordinator>();
         // The clone is given the desktop's model instance, and WindowSync is built over the two
         // coordinators.
-        Coordinator.SetModel((RootModel)(object)desktop.Model);
+        Coordinator.SetModel((RootModel)desktop.Model);
         Sync = new WindowSync(desktop, Coordinator);
     }
 
@@ -268,12 +268,11 @@ internal sealed class LiveWindow : IDisposable
         if (!rig) Build();
         // Each Open makes a fresh 1280 by 960 texture with a 24-bit depth buffer, and Close
         // destroys it.
-        var texture = new UnityEngine.RenderTexture(1280, 960, 24, RenderTextureFormat.ARGB32)
+        Texture = new UnityEngine.RenderTexture(1280, 960, 24, RenderTextureFormat.ARGB32)
         {
             name = "Wrist UiF controls RGBA", filterMode = FilterMode.Bilinear,
             wrapMode = TextureWrapMode.Clamp, useMipMap = false, antiAliasing = 1
         };
-        Texture = texture;
         if (!Texture.Create()) throw new InvalidOperationException("Could not create the wrist render texture.");
         camera.targetTexture = Texture;
         camera.aspect = (float)Texture.width / Texture.height;

@@ -99,7 +99,7 @@ internal sealed class WristKeyboard : IDisposable
         {
             // 2x2 is a placeholder; LoadImage resizes the texture to the image, and the final true
             // marks it non-readable.
-            this.atlas = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+            atlas = new Texture2D(2, 2, TextureFormat.RGBA32, true)
             {
                 name = "Wrist UiF key faces",
             };
@@ -120,7 +120,7 @@ internal sealed class WristKeyboard : IDisposable
         // local space.
         board.pivot = Vector2.zero;
         board.sizeDelta = new Vector2(KeyboardLayout.Width, KeyboardLayout.Height);
-        this.mesh = new Mesh { name = "Wrist UiF keyboard surface" };
+        mesh = new Mesh { name = "Wrist UiF keyboard surface" };
         // Marked dynamic because UVs are rewritten on every hover or shift change.
         mesh.MarkDynamic();
         int[] triangles = new int[KeyboardLayout.Keys.Length * 6];
@@ -140,9 +140,9 @@ internal sealed class WristKeyboard : IDisposable
             triangles[index + 4] = vertex + 3;
             triangles[index + 5] = vertex + 2;
         }
-        this.mesh.vertices = vertices;
-        this.mesh.triangles = triangles;
-        this.mesh.RecalculateBounds();
+        mesh.vertices = vertices;
+        mesh.triangles = triangles;
+        mesh.RecalculateBounds();
         projector.AddKeyboardSurface(board, mesh, atlas);
     }
 
