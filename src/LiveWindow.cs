@@ -8,18 +8,13 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppRUMBLE.Managers;
 using Il2CppRUMBLE.Players.Subsystems;
 using Il2CppRUMBLE.Utilities;
 using Il2CppTMPro;
-using MelonLoader;
 using UIFramework;
 using UIFramework.Adapters;
 using UIFramework.Models;

@@ -7,7 +7,6 @@
  * restore the start state on cancel, and Fit rewrites the border vertices around the document
  * rectangle.
  */
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace WristUiF;

@@ -8,7 +8,6 @@
  * while a WristMod instance exists.
  */
 using System.Collections.Generic;
-using Il2CppInterop.Runtime;
 using HarmonyLib;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;

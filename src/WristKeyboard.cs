@@ -9,7 +9,6 @@
  */
 using System;
 using System.IO;
-using Il2Cpp;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppTMPro;

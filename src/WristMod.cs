@@ -12,7 +12,6 @@ using MelonLoader;
 using System.Text.Json;
 using UIFramework.UiExtensions;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 [assembly: MelonInfo(typeof(WristUiF.WristMod), "WristUiF", "1.0.0", "WristUiF")]
 

@@ -32,12 +32,6 @@ namespace Il2CppInterop.Runtime
     }
 }
 
-// LiveWindow.cs imports this namespace; nothing in it is called.
-namespace Il2CppInterop.Runtime.Injection
-{
-    public static class ClassInjector { }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public abstract class Il2CppArrayBase<T> : IEnumerable<T>
