@@ -65,10 +65,10 @@ internal sealed class WristPointer
     // True when the selected object lies on a canvas outside this view.
     internal static bool OtherMenuFocused(LiveWindow view)
     {
-        var f = EventSystem.current?.currentSelectedGameObject;
+        var selected = EventSystem.current?.currentSelectedGameObject;
         // A selection with no Canvas above it does not count, because the final operand converts
         // to false.
-        return f && !view.Owns(f.transform) && f.GetComponentInParent<Canvas>();
+        return selected && !view.Owns(selected.transform) && selected.GetComponentInParent<Canvas>();
     }
 
     // The editable input field a click in this tick landed in, or null.
@@ -81,7 +81,7 @@ internal sealed class WristPointer
         // Cleared every tick, so it only reports a click made during this tick.
         OpenField = null;
         // Refreshed every tick because Owns, and every handler lookup, checks against this root.
-        this.root = view.CanvasTransform;
+        root = view.CanvasTransform;
 
         // Without an EventSystem there is nothing to drive; a new one gets fresh pointer data.
         var system = EventSystem.current;
